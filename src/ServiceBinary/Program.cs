@@ -1,0 +1,26 @@
+using Microsoft.Extensions.Configuration.UserSecrets;
+using Microsoft.Extensions.Logging.Configuration;
+using ServiceBinary;
+
+internal class Program
+{
+    static void Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(args);
+        builder.Services.AddWindowsService(options =>
+        {
+            options.ServiceName = "Test Service";
+        });
+
+        LoggerProviderOptions.RegisterProviderOptions<
+            Microsoft.Extensions.Logging.EventLog.EventLogSettings, Microsoft.Extensions.Logging.EventLog.EventLogLoggerProvider>(builder.Services);
+
+        builder.Services.AddSingleton<PM2Service>();
+        builder.Services.AddHostedService((provider) =>
+        {
+            return new Worker(args,provider.GetService<ILogger<Worker>>(),provider.GetService<PM2Service>());
+        });
+        var host = builder.Build();
+        host.Run();
+    }
+}
