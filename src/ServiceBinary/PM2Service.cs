@@ -11,7 +11,8 @@ public sealed class PM2Service
     private Runspace GetRunspace()
     {
         var iss = InitialSessionState.CreateDefault();
-        iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Unrestricted;
+        if (OperatingSystem.IsWindows())
+            iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Unrestricted;
         var rs = RunspaceFactory.CreateRunspace(iss);
         return rs;
     }
@@ -32,7 +33,7 @@ public sealed class PM2Service
             .AddParameter("value", pm2Home)
             .AddCommand(pm2Script)
             .AddArgument("start")
-            .AddArgument(pm2Home + "\\service.config.json")
+            .AddArgument(Path.Combine(pm2Home, "service.config.json"))
             .BeginInvoke();
         return ar;
     }
