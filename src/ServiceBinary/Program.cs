@@ -1,5 +1,5 @@
-using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.Logging.Configuration;
+using Microsoft.Extensions.Logging.EventLog;
 using ServiceBinary;
 
 internal class Program
@@ -13,7 +13,7 @@ internal class Program
         });
 
         LoggerProviderOptions.RegisterProviderOptions<
-            Microsoft.Extensions.Logging.EventLog.EventLogSettings, Microsoft.Extensions.Logging.EventLog.EventLogLoggerProvider>(builder.Services);
+            EventLogSettings, EventLogLoggerProvider>(builder.Services);
 
         builder.Services.AddSingleton<PM2Service>();
         builder.Services.AddHostedService((provider) =>
