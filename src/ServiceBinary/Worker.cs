@@ -7,10 +7,10 @@ public class Worker : BackgroundService
     private readonly string _pm2Home;
     private readonly string _pm2Bin;
 
-    public Worker(string[] args,ILogger<Worker> logger, PM2Service pM2Service)
+    public Worker(string[] args,ILogger<Worker> logger, PM2Service pm2Service)
     {
         _logger = logger;
-        _pm2Service = pM2Service;
+        _pm2Service = pm2Service;
         _pm2Home = args[0].Trim();
         _pm2Bin = args[1].Trim();
         _logger.LogWarning(string.Join(",", args));
@@ -21,7 +21,7 @@ public class Worker : BackgroundService
         Directory.SetCurrentDirectory(_pm2Home);
         if (_logger.IsEnabled(LogLevel.Information))
         {
-            _logger.LogWarning("Worker running at: {time} in: {string}", DateTimeOffset.Now, _pm2Home);
+            _logger.LogWarning("Worker running at: {time} in: {pm2Home}", DateTimeOffset.Now, _pm2Home);
         }
         var ar = _pm2Service.runPM2(_pm2Home, _pm2Bin);
         var ps = _pm2Service.getPS();
