@@ -1,3 +1,5 @@
+using System.Management.Automation;
+
 namespace ServiceBinary;
 
 public class Worker : BackgroundService
@@ -26,7 +28,7 @@ public class Worker : BackgroundService
         var ar = _pm2Service.runPM2(_pm2Home, _pm2Bin);
         var ps = _pm2Service.getPS();
         var output = ps?.EndInvoke(ar);
-        foreach (var line in output ?? new System.Management.Automation.PSDataCollection<System.Management.Automation.PSObject>())
+        foreach (var line in output ?? new PSDataCollection<PSObject>())
         {
             _logger.LogWarning(line.ToString());
         }
