@@ -13,8 +13,7 @@ public sealed class PM2Service
         var iss = InitialSessionState.CreateDefault();
         if (OperatingSystem.IsWindows())
             iss.ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Unrestricted;
-        var rs = RunspaceFactory.CreateRunspace(iss);
-        return rs;
+        return RunspaceFactory.CreateRunspace(iss);
     }
 
     public IAsyncResult runPM2(string pm2Home, string pm2Bin)
@@ -29,13 +28,12 @@ public sealed class PM2Service
             .AddArgument("status")
             .Invoke();
 
-        var ar = _ps.AddScript("param($value) set-item -path env:PM2_HOME -value $value")
+        return _ps.AddScript("param($value) set-item -path env:PM2_HOME -value $value")
             .AddParameter("value", pm2Home)
             .AddCommand(pm2Script)
             .AddArgument("start")
             .AddArgument(Path.Combine(pm2Home, "service.config.json"))
             .BeginInvoke();
-        return ar;
     }
 
     public PowerShell getPS()
